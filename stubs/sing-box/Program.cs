@@ -167,7 +167,18 @@ namespace SingBoxStandIn
                             var ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
                             cs.Write(ok, 0, ok.Length);
                         }
-                        else { rs.Write(forward, 0, forward.Length); Count(conn, forward.Length, false); }
+                        else
+                        {
+                            rs.Write(forward, 0, forward.Length);
+                            Count(conn, forward.Length, false);
+                            // one request per connection: the answer says so, or the client would reuse it
+                            var answer = ReadHead(rs);
+                            if (answer == null) return;
+                            var kept = answer.Split(new[] { "\r\n" }, StringSplitOptions.None).Where(x => !x.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase) && !x.StartsWith("Keep-Alive:", StringComparison.OrdinalIgnoreCase));
+                            var back = Encoding.ASCII.GetBytes(string.Join("\r\n", kept) + "\r\nConnection: close\r\n\r\n");
+                            cs.Write(back, 0, back.Length);
+                            Count(conn, back.Length, true);
+                        }
                         var up = Task.Run(() => Pump(cs, rs, conn, false));
                         Pump(rs, cs, conn, true);
                         try { client.Client.Shutdown(SocketShutdown.Both); } catch { }
@@ -179,7 +190,7 @@ namespace SingBoxStandIn
             finally { lock (conns) conns.Remove(conn.Id); }
         }
 
-        static string ReadHead(NetworkStream s)
+        static string ReadHead(Stream s)
         {
             var buf = new List<byte>();
             while (buf.Count < 65536)

@@ -40,3 +40,39 @@ namespace FeiTi.Tests
         public void Dispose() { try { h.Stop(); h.Close(); } catch { } }
     }
 }
+
+namespace FeiTi.Tests
+{
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Threading;
+    using FeiTi.Core;
+
+    /// <summary>The stand-in core started through ConfigBuilder and CoreRunner, as Connect does.</summary>
+    public sealed class TestCore : IDisposable
+    {
+        public readonly CoreRunner Runner = new CoreRunner();
+        public readonly ClashApi Api;
+        public readonly int Mixed, ApiPort;
+        public readonly List<int> Probes = new List<int>();
+        public readonly string Config;
+
+        public TestCore(List<Node> nodes, bool start = true)
+        {
+            ConfigBuilder.AssignTags(nodes);
+            Mixed = Net.FindFreePort(21000 + new Random().Next(5000));
+            ApiPort = Net.FindFreePort(Mixed + 1);
+            for (int i = 0, p = ApiPort + 1; i < 4; i++, p++) { p = Net.FindFreePort(p); Probes.Add(p); }
+            var o = new BuildOptions { Nodes = nodes, MixedPort = Mixed, ApiPort = ApiPort, ProbePorts = Probes, ApiSecret = "s3", Global = true, LocalDns = "127.0.0.1" };
+            string dir = CoreTests.TempDir();
+            Config = Path.Combine(dir, "config.json");
+            File.WriteAllText(Config, Json.Stringify(ConfigBuilder.Build(o), true));
+            Api = new ClashApi(ApiPort, "s3");
+            if (!start) return;
+            Runner.Start(Config, dir);
+            if (!CoreRunTests.WaitFor(Api.Ready)) throw new Exception("core not ready: " + Runner.RecentLog);
+        }
+
+        public void Dispose() { Runner.Stop(); }
+    }
+}

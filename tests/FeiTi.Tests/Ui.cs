@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using FeiTi.Core;
+using FeiTi.UI;
+using FeiTi.Win;
+
+namespace FeiTi.Tests
+{
+    /// <summary>One STA thread with a message loop for every form of the tests, as Program gives the app.</summary>
+    public static class Ui
+    {
+        // started lazily: the UI thread must not touch Ui's statics while Ui's static constructor runs
+        static readonly Lazy<Control> lazyHost = new Lazy<Control>(Start);
+        static Control host => lazyHost.Value;
+
+        static Control Start()
+        {
+            var ready = new ManualResetEventSlim();
+            Control c = null;
+            var t = new Thread(() =>
+            {
+                c = new Control();
+                var handle = c.Handle;
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                ready.Set();
+                // ExitApp calls Application.Exit; the loop starts again for the next test
+                while (true) Application.Run();
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.Wait();
+            // no test reaches an outside address
+            Updater.UpdateUrl = NetCheck.TimeUrl = NetCheck.CheckUrls = "http://127.0.0.1:1/";
+            NetCheck.ChinaDns = "127.0.0.1:1";
+            return c;
+        }
+
+        public static T Do<T>(Func<T> f) { return (T)host.Invoke(f); }
+        public static void Do(Action a) { host.Invoke(a); }
+
+        /// <summary>Starts f on the UI thread and waits for its task.</summary>
+        public static void Await(Func<Task> f, int ms = 60000)
+        {
+            var t = Do(f);
+            if (!t.Wait(ms)) throw new TimeoutException();
+        }
+
+        public static bool Until(Func<bool> f, int ms = 20000)
+        {
+            for (int i = 0; i < ms / 100; i++) { if (Do(f)) return true; Thread.Sleep(100); }
+            return Do(f);
+        }
+
+        /// <summary>The open form of type T (a dialog the test opened with BeginInvoke).</summary>
+        public static T Find<T>(int ms = 20000) where T : Form
+        {
+            if (!Until(() => Application.OpenForms.OfType<T>().Any(f => f.Visible), ms)) throw new TimeoutException(typeof(T).Name + " did not open");
+            return Do(() => Application.OpenForms.OfType<T>().Last(f => f.Visible));
+        }
+
+        public static void Later(Action a) { host.BeginInvoke(a); }
+
+        /// <summary>Calls a control's protected On... handler, as a user's click does.</summary>
+        public static void Raise(Control c, string handler, EventArgs e)
+        {
+            Do(() => typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(c, new object[] { e }));
+        }
+
+        public static T Get<T>(object o, string field)
+        {
+            return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        public static C Control<C>(Control root, Func<C, bool> match = null) where C : Control
+        {
+            return Do(() => All(root).OfType<C>().First(c => match == null || match(c)));
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> All(Control c)
+        {
+            foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; }
+        }
+
+        /// <summary>A MainForm on fresh settings in a temp folder, shown as Program shows it.</summary>
+        public static MainForm Main(Action<Settings> setup = null, bool show = true)
+        {
+            Settings.Dir = CoreTests.TempDir();
+            typeof(NodeStats).GetField("all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            L.Set("en");
+            var s = new Settings { ShortcutAsked = true, MixedPort = 23000 + new Random().Next(20000) };
+            setup?.Invoke(s);
+            s.Save();
+            return Do(() =>
+            {
+                var m = new MainForm(Settings.Load());
+                if (show) m.Show();
+                return m;
+            });
+        }
+
+        public static void Close(MainForm m)
+        {
+            Do(() => { m.Disconnect(false); m.Dispose(); });
+        }
+    }
+}
