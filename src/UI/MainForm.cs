@@ -171,9 +171,10 @@ namespace FeiTi.UI
         protected override void SetVisibleCore(bool value)
         {
             // 开机自启：不露面，直接在后台启动
-            if (!IsHandleCreated && Program.HasArg("--autostart"))
+            // The constructor's CreateGraphics has already made the handle, so the first show is
+            // told apart by "started" instead.
+            if (!started && Program.HasArg("--autostart"))
             {
-                CreateHandle();
                 value = false;
                 BeginInvoke((Action)(async () => await OnStartup()));
             }
@@ -288,6 +289,9 @@ namespace FeiTi.UI
 
         private async Task Background()
         {
+            // 机场给了更新间隔的订阅，到点就在后台刷新
+            if (S.Subs.Any(x => x.Url != "" && x.IntervalHours > 0 && Settings.Now - x.UpdatedAt > x.RefreshSeconds))
+                await RefreshSubs(true);
             // Checks at most once every 3 hours (10800 s), even though the timer ticks hourly.
             if (Settings.Now - S.LastUpdateCheck > 3 * 3600)
                 await CheckUpdate(true);
@@ -1087,7 +1091,8 @@ namespace FeiTi.UI
             {
                 // A whole base64 block contains no link prefix. If it parses, the raw text is
                 // passed on as the link list.
-                if (LinkParser.ParseContent(raw).Nodes.Count > 0) links = raw.Split(' ').ToList();   // 纯 base64 整块节点
+                // Stored decoded, so the block still reads when appended to plain links.
+                if (LinkParser.ParseContent(raw).Nodes.Count > 0) links = (LinkParser.TryBase64(raw.Replace(" ", "")) ?? raw).Split(new[] { ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();   // 纯 base64 整块节点
                 else { ShowSubMsg(L.T("sub_bad"), Theme.Red); return; }
             }
 

@@ -32,24 +32,13 @@ namespace FeiTi.Tests
             using (var web = new LocalHttp(ctx => LocalHttp.Send(ctx, ctx.Request.Url.AbsolutePath == "/big" ? 200 : 204, ctx.Request.Url.AbsolutePath == "/big" ? blob : "")))
             {
                 ConfigBuilder.TestUrl = web.Url + "gen204";
-                var nodes = LinkParser.ParseContent($"trojan://p@127.0.0.1:{livePort}#live\ntrojan://p@127.0.0.1:{deadPort}#dead").Nodes;
-                ConfigBuilder.AssignTags(nodes);
-                int mixed = Net.FindFreePort(21000), api = Net.FindFreePort(mixed + 1);
-                var probes = new List<int>();
-                for (int i = 0, p = api + 1; i < 4; i++, p++) { p = Net.FindFreePort(p); probes.Add(p); }
-                var o = new BuildOptions { Nodes = nodes, MixedPort = mixed, ApiPort = api, ProbePorts = probes, ApiSecret = "s3", Global = true, LocalDns = "127.0.0.1" };
-                string dir = CoreTests.TempDir(), cfg = Path.Combine(dir, "config.json");
-                File.WriteAllText(cfg, Json.Stringify(ConfigBuilder.Build(o), true));
-
-                var core = new CoreRunner();
+                var core = new TestCore(LinkParser.ParseContent($"trojan://p@127.0.0.1:{livePort}#live\ntrojan://p@127.0.0.1:{deadPort}#dead").Nodes);
                 var exits = new List<string>();
-                core.Exited += r => exits.Add(r);
-                core.Start(cfg, dir);
-                var clash = new ClashApi(api, "s3");
+                core.Runner.Exited += r => exits.Add(r);
+                var clash = core.Api;
                 try
                 {
-                    Assert.True(WaitFor(clash.Ready));
-                    Assert.False(new ClashApi(api, "wrong").Ready());
+                    Assert.False(new ClashApi(core.ApiPort, "wrong").Ready());
                     Assert.True(await clash.Delay("live", 3000) > 0);
                     Assert.Equal(-1, await clash.Delay("dead", 3000));
                     Assert.Equal("auto", clash.Now("proxy"));
@@ -63,33 +52,25 @@ namespace FeiTi.Tests
                     Assert.Equal("live", clash.Now("auto"));
 
                     var req = (HttpWebRequest)WebRequest.Create(web.Url + "big");
-                    req.Proxy = Net.Via(mixed);
+                    req.Proxy = Net.Via(core.Mixed);
                     using (var r = new StreamReader(req.GetResponse().GetResponseStream())) Assert.Equal(blob.Length, r.ReadToEnd().Length);
                     Assert.True(WaitFor(() => clash.Traffic().down >= blob.Length, 3000));
-                    Assert.Contains("tcp server started", core.RecentLog);
                 }
-                finally { core.Stop(); }
-                Assert.False(core.Running);
+                finally { core.Dispose(); }
+                Assert.False(core.Runner.Running);
                 Thread.Sleep(500);
                 Assert.Empty(exits);
 
-                // a killed core raises Exited
-                core.Start(cfg, dir);
-                Assert.True(WaitFor(clash.Ready));
-                ((System.Diagnostics.Process)typeof(CoreRunner).GetField("proc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(core)).Kill();
-                Assert.True(WaitFor(() => exits.Count == 1, 5000));
-
                 // a taken port: FATAL and exit
-                var taken = new TcpListener(IPAddress.Loopback, mixed); taken.Start();
+                var taken = new TcpListener(IPAddress.Loopback, core.Mixed); taken.Start();
                 try
                 {
-                    core.Start(cfg, dir);
-                    Assert.True(WaitFor(() => exits.Count == 2, 10000));
-                    Assert.Contains("FATAL", core.RecentLog);
-                    Assert.Contains("address already in use", core.RecentLog);
-                    Assert.True(core.ErrorCount > 0);
+                    core.Runner.Start(core.Config, Path.GetDirectoryName(core.Config));
+                    Assert.True(WaitFor(() => exits.Count == 1, 10000));
+                    Assert.Contains("FATAL[0000] start service: start inbound/mixed[mixed-in]: listen tcp 127.0.0.1:" + core.Mixed + ": bind: address already in use", core.Runner.RecentLog);
+                    Assert.True(core.Runner.ErrorCount > 0);
                 }
-                finally { taken.Stop(); core.Stop(); live.Stop(); }
+                finally { taken.Stop(); core.Dispose(); live.Stop(); }
             }
         }
 

@@ -27,6 +27,9 @@ namespace FeiTi.Tests
                 c = new Control();
                 var handle = c.Handle;
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                // Mono's LinkLabel painter can throw on a repaint; without a handler Mono opens a
+                // modal error dialog that would stall every later test
+                Application.ThreadException += (s, e) => Console.WriteLine(e.Exception);
                 ready.Set();
                 // ExitApp calls Application.Exit; the loop starts again for the next test
                 while (true) Application.Run();
@@ -66,9 +69,11 @@ namespace FeiTi.Tests
         public static void Later(Action a) { host.BeginInvoke(a); }
 
         /// <summary>Calls a control's protected On... handler, as a user's click does.</summary>
-        public static void Raise(Control c, string handler, EventArgs e)
+        public static void Raise(Control c, string handler, EventArgs e) { Do(() => Call(c, handler, e)); }
+
+        public static void Call(Control c, string handler, EventArgs e)
         {
-            Do(() => typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(c, new object[] { e }));
+            c.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(c, new object[] { e });
         }
 
         public static T Get<T>(object o, string field)
@@ -78,7 +83,7 @@ namespace FeiTi.Tests
 
         public static C Control<C>(Control root, Func<C, bool> match = null) where C : Control
         {
-            return Do(() => All(root).OfType<C>().First(c => match == null || match(c)));
+            return Do(() => All(root).OfType<C>().FirstOrDefault(c => match == null || match(c)));
         }
 
         static System.Collections.Generic.IEnumerable<Control> All(Control c)
@@ -105,7 +110,7 @@ namespace FeiTi.Tests
 
         public static void Close(MainForm m)
         {
-            Do(() => { m.Disconnect(false); m.Dispose(); });
+            Do(() => { if (!m.IsDisposed) { m.Disconnect(false); m.Dispose(); } });
         }
     }
 }

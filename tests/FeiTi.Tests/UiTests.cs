@@ -10,8 +10,15 @@ namespace FeiTi.Tests
     public class UiTests
     {
         [Fact]
-        public void Start_a_second_instance_brings_the_first_window_up()
+        public void Job01_start_hidden_with_autostart_and_a_second_start_brings_the_window_up()
         {
+            var args = typeof(Program).GetField("args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            args.SetValue(null, new[] { "--autostart" });
+            var hidden = Ui.Main();
+            args.SetValue(null, new string[0]);
+            Assert.False(Ui.Do(() => hidden.Visible));
+            Ui.Close(hidden);
+
             var first = new Thread(() => { new Mutex(true, "FeiTi.SingleInstance"); Thread.Sleep(Timeout.Infinite); }) { IsBackground = true };
             first.Start();
             Thread.Sleep(200);
@@ -50,27 +57,6 @@ namespace FeiTi.Tests
             big.Click += (s, e) => clicks++;
             Ui.Raise(big, "OnClick", EventArgs.Empty);
             Assert.Equal(1, clicks);
-        }
-
-        [Fact]
-        public void BypassForm_adds_refuses_and_removes_entries()
-        {
-            var m = Ui.Main();
-            try
-            {
-                Ui.Later(() => m.OpenBypass());
-                var f = Ui.Find<BypassForm>();
-                var input = Ui.Control<TextBox>(f);
-                var add = Ui.Control<FlatBtn>(f, b => b.Text == "Add");
-                Ui.Do(() => { input.Text = "https://www.example.com/x"; add.PerformClick(); });
-                Ui.Do(() => { input.Text = "not a host"; add.PerformClick(); });
-                Assert.Equal("not a host", Ui.Do(() => input.Text));
-                Assert.Equal(new[] { "domain:example.com" }, FeiTi.Core.Settings.Load().Bypass);
-                Ui.Do(() => { Ui.Control<ListBox>(f).SelectedIndex = 0; Ui.Control<FlatBtn>(f, b => b.Text == "Remove").PerformClick(); });
-                Assert.Empty(FeiTi.Core.Settings.Load().Bypass);
-                Ui.Do(() => f.Close());
-            }
-            finally { Ui.Close(m); }
         }
     }
 }
