@@ -220,8 +220,8 @@ namespace FeiTi.Tests
                 Assert.True(Ui.Until(() => m.S.Subs.All(x => x.Count == 3)));
                 Assert.Equal(m.S.Subs[0].Id, m.S.ActiveSubId);
 
-                var f = Ui.Do(() => new SubsForm(m));
-                Ui.Later(() => f.ShowDialog(m));
+                Jobs.Click(Jobs.Field<LinkLabel>(m, "lnkManage"));
+                var f = Ui.Find<SubsForm>();
                 Jobs.SubBody = Jobs.Links.Split('\n')[0];
                 Jobs.Click(Ui.Control<FlatBtn>(f, b => b.Text == "Refresh"));
                 Assert.True(Ui.Until(() => m.Nodes.Count == 1));
