@@ -25,9 +25,7 @@ namespace FeiTi.Tests
         public async System.Threading.Tasks.Task Stand_in_core_runs_the_config_and_answers_the_api()
         {
             var live = new TcpListener(IPAddress.Loopback, 0); live.Start();
-            var dead = new TcpListener(IPAddress.Loopback, 0); dead.Start();
-            int livePort = ((IPEndPoint)live.LocalEndpoint).Port, deadPort = ((IPEndPoint)dead.LocalEndpoint).Port;
-            dead.Stop();
+            int livePort = ((IPEndPoint)live.LocalEndpoint).Port, deadPort = LocalHttp.DeadPort();
             var blob = new string('x', 200000);
             using (var web = new LocalHttp(ctx => LocalHttp.Send(ctx, ctx.Request.Url.AbsolutePath == "/big" ? 200 : 204, ctx.Request.Url.AbsolutePath == "/big" ? blob : "")))
             {

@@ -32,9 +32,7 @@ namespace FeiTi.Tests
         static Jobs()
         {
             foreach (var l in Servers) l.Start();
-            var d = new TcpListener(IPAddress.Loopback, 0); d.Start();
-            LiveA = ((IPEndPoint)Servers[0].LocalEndpoint).Port; LiveB = ((IPEndPoint)Servers[1].LocalEndpoint).Port; Dead = ((IPEndPoint)d.LocalEndpoint).Port;
-            d.Stop();
+            LiveA = ((IPEndPoint)Servers[0].LocalEndpoint).Port; LiveB = ((IPEndPoint)Servers[1].LocalEndpoint).Port; Dead = LocalHttp.DeadPort();
             // a DNS server that answers every query
             new System.Threading.Thread(() =>
             {

@@ -38,6 +38,17 @@ namespace FeiTi.Tests
         }
 
         public void Dispose() { try { h.Stop(); h.Close(); } catch { } }
+
+        static readonly System.Collections.Generic.List<System.Net.Sockets.Socket> held = new System.Collections.Generic.List<System.Net.Sockets.Socket>();
+
+        /// <summary>A port bound but never listening: connections are refused and no one else gets it.</summary>
+        public static int DeadPort()
+        {
+            var s = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+            s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            lock (held) held.Add(s);
+            return ((IPEndPoint)s.LocalEndPoint).Port;
+        }
     }
 }
 
