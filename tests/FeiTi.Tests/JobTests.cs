@@ -213,7 +213,7 @@ namespace FeiTi.Tests
             {
                 s.Subs.Add(new Subscription { Url = Jobs.Web.Url + "sub", Name = "one" });
                 s.Subs.Add(new Subscription { Url = Jobs.Web.Url + "sub?2", Name = "two", IntervalHours = 6, UpdatedAt = 1 });
-            }, show: false);
+            });
             try
             {
                 Jobs.Click(Jobs.Field<LinkLabel>(m, "lnkRefresh"));
@@ -348,13 +348,10 @@ namespace FeiTi.Tests
     using System.IO.Compression;
     using System.Net;
     using System.Reflection;
-    using System.Security.Cryptography;
     using Microsoft.Win32;
 
     public class JobTests3
     {
-
-        static string Sha(byte[] b) { using (var s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
 
         /// <summary>Mono processes started with FeiTi.exe and the given argument.</summary>
         static int[] Started(string arg) => Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(p => p.All(char.IsDigit))
@@ -374,8 +371,8 @@ namespace FeiTi.Tests
                 string u = "http://127.0.0.1:" + Jobs.Web.Port;
                 if (ctx.Request.Url.AbsolutePath == "/pkg.zip") ctx.Response.OutputStream.Write(zip, 0, zip.Length);
                 else if (ctx.Request.Url.AbsolutePath == "/geo.srs") ctx.Response.OutputStream.Write(rule, 0, rule.Length);
-                else LocalHttp.Send(ctx, 200, "{\"version\":\"9.9.9\",\"notes\":\"n\",\"packages\":{\"" + Updater.PackageKey + "\":{\"url\":\"" + u + "/pkg.zip\",\"sha256\":\"" + Sha(zip) + "\"}},"
-                    + "\"rules\":{\"geoip-cn.srs\":{\"url\":\"" + u + "/geo.srs\",\"sha256\":\"" + Sha(rule) + "\"}}}");
+                else LocalHttp.Send(ctx, 200, "{\"version\":\"9.9.9\",\"notes\":\"n\",\"packages\":{\"" + Updater.PackageKey + "\":{\"url\":\"" + u + "/pkg.zip\",\"sha256\":\"" + WinTests.Sha(zip) + "\"}},"
+                    + "\"rules\":{\"geoip-cn.srs\":{\"url\":\"" + u + "/geo.srs\",\"sha256\":\"" + WinTests.Sha(rule) + "\"}}}");
             };
             var m = Jobs.Main();
             Updater.UpdateUrl = Jobs.Web.Url + "update.json";
@@ -389,11 +386,12 @@ namespace FeiTi.Tests
                 Ui.Do(() => s.Close());
 
                 var btn = Jobs.Field<FlatBtn>(m, "btnUpdate");
-                Assert.True(Ui.Do(() => btn.Visible));
+                Assert.Equal(L.T("upd_avail", "9.9.9"), Ui.Do(() => btn.Text));
                 Jobs.Click(btn);
                 Jobs.Answer("OK");
-                Assert.True(Ui.Until(() => m.IsDisposed, 30000));
+                Assert.True(Ui.Until(() => File.Exists(Path.Combine(Program.AppDir, "upd-job", "new.txt")), 30000));
                 Assert.Equal("new", File.ReadAllText(Path.Combine(Program.AppDir, "upd-job", "new.txt")));
+                Assert.True(Ui.Until(() => !m.Core.Running));
                 int[] child = null;
                 Assert.True(Ui.Until(() => (child = Started("--updated")).Length > 0, 10000));
                 foreach (var p in child) Process.GetProcessById(p).Kill();
@@ -412,7 +410,7 @@ namespace FeiTi.Tests
         {
             var desk = CoreTests.TempDir();
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desk);
-            var m = Jobs.Main(s => s.ShortcutAsked = false, show: false);
+            var m = Jobs.Main(s => s.ShortcutAsked = false);
             Ui.Later(() => m.Show());
             try
             {
@@ -481,7 +479,7 @@ namespace FeiTi.Tests
         [Fact]
         public void Job19_close_hides_to_the_tray_and_exit_restores_the_proxy()
         {
-            var m = Jobs.Connected();
+            var m = Jobs.Connected(show: true);
             try
             {
                 Ui.Do(() => m.Close());

@@ -64,7 +64,7 @@ namespace FeiTi.Tests
         public static string Links => $"trojan://p@127.0.0.1:{LiveA}#A\ntrojan://p@127.0.0.1:{LiveB}#B\ntrojan://p@127.0.0.1:{Dead}#Dead";
 
         /// <summary>A main window whose manual source holds nodes A, B and Dead.</summary>
-        public static MainForm Main(Action<Settings> setup = null, bool show = true)
+        public static MainForm Main(Action<Settings> setup = null, bool show = false)
         {
             Ui.Do(() => { });   // the UI thread first: it points the outside addresses at nothing
             NetCheck.CheckUrls = NetCheck.TimeUrl = ConfigBuilder.TestUrl = Web.Url + "204";
@@ -81,9 +81,9 @@ namespace FeiTi.Tests
             }, show);
         }
 
-        public static MainForm Connected(Action<Settings> setup = null)
+        public static MainForm Connected(Action<Settings> setup = null, bool show = false)
         {
-            var m = Main(setup);
+            var m = Main(setup, show);
             Ui.Await(() => m.Connect());
             Assert.Equal(ConnState.On, m.State);
             return m;
@@ -94,8 +94,8 @@ namespace FeiTi.Tests
         {
             Ui.Later(() =>
             {
-                if (c is Button b) b.PerformClick();
-                else if (c is LinkLabel l) Ui.Call(l, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(l.Links[0]));
+                // OnClick rather than PerformClick, which skips a button of a hidden window
+                if (c is LinkLabel l) Ui.Call(l, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(l.Links[0]));
                 else Ui.Call(c, "OnClick", EventArgs.Empty);
             });
         }

@@ -31,7 +31,11 @@ namespace FeiTi.Tests
                 // modal error dialog that would stall every later test
                 Application.ThreadException += (s, e) => Console.WriteLine(e.Exception);
                 ready.Set();
-                // ExitApp calls Application.Exit; the loop starts again for the next test
+                // ExitApp's Application.Exit is cancelled here, before it closes any window: Mono's
+                // teardown after an exit leaves later windows crashing in libgdiplus
+                var guard = new Form { ShowInTaskbar = false, StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(-3000, -3000), Size = new System.Drawing.Size(1, 1) };
+                guard.FormClosing += (s, e) => e.Cancel = e.CloseReason == CloseReason.ApplicationExitCall;
+                guard.Show();
                 while (true) Application.Run();
             }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
@@ -91,8 +95,11 @@ namespace FeiTi.Tests
             foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; }
         }
 
-        /// <summary>A MainForm on fresh settings in a temp folder, shown as Program shows it.</summary>
-        public static MainForm Main(Action<Settings> setup = null, bool show = true)
+        /// <summary>
+        /// A MainForm on fresh settings in a temp folder, hidden unless a test needs it shown: Mono's
+        /// LinkLabel painting can crash libgdiplus, so the main window paints only where it must.
+        /// </summary>
+        public static MainForm Main(Action<Settings> setup = null, bool show = false)
         {
             Settings.Dir = CoreTests.TempDir();
             typeof(NodeStats).GetField("all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

@@ -14,7 +14,7 @@ namespace FeiTi.Tests
         {
             var args = typeof(Program).GetField("args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             args.SetValue(null, new[] { "--autostart" });
-            var hidden = Ui.Main();
+            var hidden = Ui.Main(show: true);
             args.SetValue(null, new string[0]);
             Assert.False(Ui.Do(() => hidden.Visible));
             Ui.Close(hidden);

@@ -96,7 +96,7 @@ namespace FeiTi.Tests
             Assert.Equal("start service: something odd at ***@***", Friendly.Error("FATAL[0000] start service: something odd at a@b.com"));
         }
 
-        static string Sha(byte[] b) { using (var s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
+        internal static string Sha(byte[] b) { using (var s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
 
         [Fact]
         public void Updater_checks_downloads_applies_and_refreshes_rules()
@@ -192,7 +192,8 @@ namespace FeiTi.Tests
                     Assert.Equal(("JP", 1, 3), (st.Region, st.UnlockOk, st.UnlockTotal));
                     Assert.Equal("Netflix|1|" + L.T("ul_originals"), st.UnlockDetail.Split('\n')[2]);
                     netflix = 403;
-                    Assert.Equal(Unlock.Level.No, Unlock.CheckNode(core.Api, 0, core.Probes[0], nodes[0]).results[2].Level);
+                    var nf = Unlock.CheckNode(core.Api, 0, core.Probes[0], nodes[0]).results[2];
+                    Assert.True(nf.Level == Unlock.Level.No, nf.Text);
 
                     Assert.True(Unlock.SpeedTest(core.Api, 1, core.Probes[1], nodes[0], CancellationToken.None, out string why) > 0);
                     Unlock.SpeedUrl = "http://127.0.0.1:1/none";
