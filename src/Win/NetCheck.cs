@@ -41,10 +41,7 @@ namespace FeiTi.Win
             {
                 var req = Net.Request(TimeUrl, 0, 5000);
                 req.Method = "HEAD";
-                HttpWebResponse resp;
-                try { resp = (HttpWebResponse)req.GetResponse(); }
-                catch (WebException ex) when (ex.Response is HttpWebResponse r) { resp = r; }
-                using (resp)
+                using (var resp = Net.Answer(req))
                 {
                     if (!DateTime.TryParse(resp.Headers["Date"], System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime server)) return null;

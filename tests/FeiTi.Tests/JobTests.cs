@@ -161,12 +161,6 @@ namespace FeiTi.Tests
 
         static bool Done(Form f, string action) => Ui.Until(() => Ui.Control<Label>(f, l => l.Text.StartsWith(action + " done")) != null, 60000);
 
-        static SettingsForm OpenSettings(MainForm m)
-        {
-            Jobs.Click(Jobs.Field<LinkLabel>(m, "lnkSettings"));
-            return Ui.Find<SettingsForm>();
-        }
-
         [Fact]
         public void Job08_speed_test_all_nodes()
         {
@@ -251,7 +245,7 @@ namespace FeiTi.Tests
             var m = Jobs.Main();
             try
             {
-                var f = OpenSettings(m);
+                var f = Jobs.OpenSettings(m);
                 var toggles = Ui.Do(() => f.Controls.OfType<Toggle>().ToList());
                 Jobs.Click(toggles[1]);
                 const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -273,7 +267,7 @@ namespace FeiTi.Tests
             var m = Jobs.Connected();
             try
             {
-                var s = OpenSettings(m);
+                var s = Jobs.OpenSettings(m);
                 Jobs.Click(Ui.Control<FlatBtn>(s, b => b.Text == "Manage…"));
                 var f = Ui.Find<BypassForm>();
                 var input = Ui.Control<TextBox>(f);
@@ -325,7 +319,7 @@ namespace FeiTi.Tests
             var m = Jobs.Connected();
             try
             {
-                var s = OpenSettings(m);
+                var s = Jobs.OpenSettings(m);
                 Jobs.Click(Ui.Control<FlatBtn>(s, b => b.Text == "Log"));
                 var f = Ui.Find<LogForm>();
                 var box = Ui.Control<TextBox>(f);
@@ -378,8 +372,7 @@ namespace FeiTi.Tests
             Updater.UpdateUrl = Jobs.Web.Url + "update.json";
             try
             {
-                Jobs.Click(Jobs.Field<LinkLabel>(m, "lnkSettings"));
-                var s = Ui.Find<SettingsForm>();
+                var s = Jobs.OpenSettings(m);
                 Jobs.Click(Ui.Control<FlatBtn>(s, b => b.Text == "Check for updates"));
                 Assert.True(Ui.Until(() => Ui.Control<Label>(s, l => l.Text == L.T("upd_avail", "9.9.9")) != null));
                 Assert.Equal("rules", File.ReadAllText(Path.Combine(Settings.Dir, "rules", "geoip-cn.srs")));

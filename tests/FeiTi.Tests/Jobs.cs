@@ -127,6 +127,12 @@ namespace FeiTi.Tests
             return Ui.Find<NodeForm>();
         }
 
+        public static SettingsForm OpenSettings(MainForm m)
+        {
+            Click(Field<LinkLabel>(m, "lnkSettings"));
+            return Ui.Find<SettingsForm>();
+        }
+
         /// <summary>Selects the node list's row whose name starts so.</summary>
         public static void Select(Form f, string name)
         {
