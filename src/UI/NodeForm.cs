@@ -401,9 +401,10 @@ namespace FeiTi.UI
                     }
                     if (IsDisposed) return;
                     SetCell(n, 3, L.T("nt_checking"), Theme.Amber);
-                    await Task.Run(() => Win.Unlock.CheckNode(api, ch, ports[ch], n));
+                    var (_, results) = await Task.Run(() => Win.Unlock.CheckNode(api, ch, ports[ch], n));
                     if (IsDisposed) return;
-                    ShowStats(ItemOf(n), n.Key);
+                    // null: the check failed as a whole and nothing was saved
+                    if (results == null) SetCell(n, 3, L.T("speed_fail"), Theme.Red); else ShowStats(ItemOf(n), n.Key);
                     Step(action, ++done, targets.Count, LinkParser.CleanName(n.Name));
                     if (done % 4 == 0) NodeStats.Save();                           // 解锁写盘频繁且较大，每几台存一次防断电
                 }

@@ -194,6 +194,11 @@ namespace FeiTi.Tests
                 Jobs.Pick(Jobs.Menu(Ui.Control<FlatBtn>(f, b => b.Text.StartsWith("Unlock"))), 1);
                 Assert.True(Done(f, "Unlock"));
                 Assert.All(m.Nodes, n => Assert.Equal(3, NodeStats.Get(n.Key).UnlockTotal));
+                // the sites stop answering: every cell shows the failure, not "Checking…" or the old result
+                Unlock.TraceUrl = "http://127.0.0.1:1/none";
+                Jobs.Pick(Jobs.Menu(Ui.Control<FlatBtn>(f, b => b.Text.StartsWith("Unlock"))), 1);
+                Assert.True(Ui.Until(() => Ui.Control<ListView>(f).Items.Cast<ListViewItem>().Where(i => i.Tag as string != "")
+                    .All(i => i.SubItems[3].Text == L.T("speed_fail") && i.SubItems[3].ForeColor == Theme.Red)));
                 Ui.Do(() => f.Close());
             }
             finally { Ui.Close(m); }
