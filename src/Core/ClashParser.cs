@@ -305,7 +305,7 @@ namespace FeiTi.Core
         {
             s = s.Trim();
             if (s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"')
-                return s.Substring(1, s.Length - 2).Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n");
+                return Regex.Replace(s.Substring(1, s.Length - 2), @"\\([""\\n])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);   // 一遍读完转义,\\n 不会变成换行
             if (s.Length >= 2 && s[0] == '\'' && s[s.Length - 1] == '\'')
                 return s.Substring(1, s.Length - 2).Replace("''", "'");
             return s;
@@ -382,11 +382,19 @@ namespace FeiTi.Core
                     string key = Unquote(t.Substring(0, k));
                     string val = t.Substring(k + 1).Trim();
                     pos++;
-                    // Block scalar markers | and > only trigger nested parsing; their text lines
-                    // are parsed as a node, not joined.
-                    if (val == "" || val == "|" || val == ">")
+                    // A block scalar (| or >, with an optional - or +) takes every deeper line as
+                    // its text: | keeps the line breaks, > folds them into spaces.
+                    bool block = Regex.IsMatch(val, @"^[|>][-+]?$");
+                    if (val == "" || block)
                     {
-                        if (pos < L.Count && L[pos].Ind > ind) map[key] = ParseNode(L[pos].Ind);
+                        if (block && pos < L.Count && L[pos].Ind > ind)
+                        {
+                            int first = L[pos].Ind;
+                            var text = new List<string>();
+                            for (; pos < L.Count && L[pos].Ind > ind; pos++) text.Add(new string(' ', Math.Max(0, L[pos].Ind - first)) + L[pos].Text);
+                            map[key] = string.Join(val[0] == '|' ? "\n" : " ", text) + (val.EndsWith("-") ? "" : "\n");
+                        }
+                        else if (pos < L.Count && L[pos].Ind > ind) map[key] = ParseNode(L[pos].Ind);
                         // 值为空且下一行缩进和 key 平齐、以 dash 开头 = 值是序列
                         else if (pos < L.Count && L[pos].Ind == ind && L[pos].Text.StartsWith("- ")) map[key] = ParseSeq(ind);
                         else map[key] = null;
@@ -412,17 +420,20 @@ namespace FeiTi.Core
 
             private static int Depth(string s)
             {
-                int d = 0; bool sq = false, dq = false;
+                int d = 0; bool sq = false, dq = false; char prev = ' ';
                 foreach (char c in s)
                 {
-                    if (c == '\'' && !dq) sq = !sq;
-                    else if (c == '"' && !sq) dq = !dq;
+                    // A quote opens only where a value starts (or right after a quote, for ''), so
+                    // the apostrophe in an unquoted "Bob's" is text.
+                    if (c == '\'' && !dq && (sq || " ,[{:'".IndexOf(prev) >= 0)) sq = !sq;
+                    else if (c == '"' && !sq && (dq || " ,[{:".IndexOf(prev) >= 0)) dq = !dq;
                     else if (!(sq || dq))
                     {
                         // Brackets inside quotes are not counted.
                         if (c == '{' || c == '[') d++;
                         else if (c == '}' || c == ']') d--;
                     }
+                    prev = c;
                 }
                 return d;
             }
@@ -450,7 +461,9 @@ namespace FeiTi.Core
                         Ws(s, ref i);
                         // Truncated input returns what was parsed so far instead of throwing.
                         if (i >= s.Length) return map;
-                        if (s[i] == '}') { i++; return map; }
+                        // Either closing bracket ends it, so a stray ] cannot stall the loop on an
+                        // empty key (nor a stray } the list below).
+                        if (s[i] == '}' || s[i] == ']') { i++; return map; }
                         if (s[i] == ',') { i++; continue; }
                         string key = Scalar(s, ref i, true);
                         Ws(s, ref i);
@@ -468,7 +481,7 @@ namespace FeiTi.Core
                     {
                         Ws(s, ref i);
                         if (i >= s.Length) return list;
-                        if (s[i] == ']') { i++; return list; }
+                        if (s[i] == ']' || s[i] == '}') { i++; return list; }
                         if (s[i] == ',') { i++; continue; }
                         list.Add(Flow(s, ref i));
                     }

@@ -323,7 +323,7 @@ namespace FeiTi.Core {
                 string body = link.Substring(5);
                 int cut = body.IndexOfAny(new[] { '#', '?' });
                 if (cut >= 0) body = body.Substring(0, cut);
-                var dec = TryBase64(body.TrimEnd('/'));
+                var dec = TryBase64(Unescape(body.TrimEnd('/')));
                 if (dec == null) return null;
                 var p2 = Split("ss://" + dec);
                 userinfo = p2.User; p.Host = p2.Host; p.Port = p2.Port;
@@ -333,8 +333,8 @@ namespace FeiTi.Core {
             } else {
                 var ui = Unescape(userinfo);
                 // Userinfo without a ':' after unescaping is treated as SIP002 Base64 of
-                // "method:password".
-                if (ui.IndexOf(':') < 0) ui = TryBase64(userinfo) ?? "";
+                // "method:password"; the unescaped text is decoded, so "%3D" padding reads.
+                if (ui.IndexOf(':') < 0) ui = TryBase64(ui) ?? "";
                 int c = ui.IndexOf(':');
                 if (c < 0) return null;
                 method = ui.Substring(0, c); password = ui.Substring(c + 1);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using FeiTi.Core;
 using Xunit;
 
@@ -24,7 +25,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void ParseContent_reads_links_base64_clash_and_singbox_counting_bad_lines()
+        public async Task ParseContent_reads_links_base64_clash_and_singbox_counting_bad_lines()
         {
             var vm = "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"add\":\"c.com\",\"port\":\"443\",\"id\":\"u\",\"ps\":\"US\",\"net\":\"grpc\",\"path\":\"svc\",\"tls\":\"tls\"}"));
             var r = LinkParser.ParseContent(Vless + "\n" + Trojan + "\n" + vm + "\n# comment\nvless://bad@:0");
@@ -46,6 +47,21 @@ namespace FeiTi.Tests
             Assert.Equal(1, c.Skipped);
             Assert.True(c.Nodes[1].UdpOnly);
             Assert.Equal(new List<object> { "20000:30000" }, c.Nodes[1].Outbound["server_ports"]);
+
+            // an apostrophe in a plain name, a block scalar, a list closed by a brace and a map by a bracket: later proxies still read
+            var odd = Task.Run(() => LinkParser.ParseContent("proxies:\n  - {name: Bob's, type: trojan, server: h.com, port: 1, password: p}\n"
+                + "  - name: pem\n    type: trojan\n    server: i.com\n    port: 1\n    ca-str: |\n      -----BEGIN-----\n      MIIB\n    sni: s.com\n"
+                + "  - {name: m1, type: trojan, server: m.com, port: 1, password: p, alpn: [h2}}\n  - {name: m2, type: trojan, server: m.com, port: 1, password: p]\n"
+                + "  - {name: last, type: trojan, server: n.com, port: 1, password: p}\n"));
+            Assert.Same(odd, await Task.WhenAny(odd, Task.Delay(10000)));
+            var read = await odd;
+            Assert.Equal(new[] { "Bob's", "pem", "m1", "m2", "last" }, read.Nodes.Select(n => n.Name));
+            Assert.Equal("s.com", ((Dictionary<string, object>)read.Nodes[1].Outbound["tls"])["server_name"]);
+
+            // ss links, SIP002 and legacy, whose base64 padding is percent-encoded
+            Func<string, string> pad = x => Convert.ToBase64String(Encoding.UTF8.GetBytes(x)).Replace("=", "%3D");
+            var ss = LinkParser.ParseContent("ss://" + pad("aes-128-gcm:pw") + "@h.com:8388\nss://" + pad("aes-128-gcm:pw@h.com:8388"));
+            Assert.Equal(new object[] { "pw", "pw" }, ss.Nodes.Select(n => n.Outbound["password"]));
 
             var sb = LinkParser.ParseContent("\uFEFF{\"outbounds\":[{\"type\":\"selector\",\"tag\":\"s\"},{\"type\":\"shadowsocks\",\"tag\":\"SG\",\"server\":\"g.com\",\"server_port\":\"9000\",\"method\":\"m\"}]}");
             Assert.Single(sb.Nodes);
