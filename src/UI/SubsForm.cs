@@ -46,8 +46,8 @@ namespace FeiTi.UI {
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
                 await main.DeleteSub(sub);
                 // Fill is run after deletion so the removed row and any change of active
-                // subscription show up.
-                Fill();
+                // subscription show up, unless the dialog was closed meanwhile.
+                if (!IsDisposed) Fill();
             };
             var btnClose = Btn(L.T("close"), false, 450, 330, 90);
             btnClose.Click += (s, e) => Close();

@@ -66,6 +66,8 @@ namespace FeiTi.UI
         private async Task Run()
         {
             again.Enabled = false;
+            // The last run's labels are disposed, not only removed, so their handles are freed.
+            for (int i = list.Controls.Count - 1; i >= 0; i--) list.Controls[i].Dispose();
             list.Controls.Clear();
             summary.ForeColor = Theme.Amber;
             summary.Text = L.T("ul_running");
