@@ -319,7 +319,7 @@ namespace FeiTi.Core {
             // With no '@', the link is the legacy form where host and port sit inside the Base64
             // text too. The decoded string is reparsed to recover them.
             if (userinfo == "") {
-                // SIP002 fallback: whole userinfo is base64("method:password")
+                // legacy form: the whole body is base64("method:password@host:port")
                 string body = link.Substring(5);
                 int cut = body.IndexOfAny(new[] { '#', '?' });
                 if (cut >= 0) body = body.Substring(0, cut);

@@ -13,7 +13,7 @@ namespace FeiTi.Core {
         public string Region = "";           // Trace country (2-letter, from exit IP)
         public int UnlockOk = -1;            // -1 never tested, else number unlocked
         public int UnlockTotal;
-        public string UnlockDetail = "";     // "OpenAI:Y,YouTube:N,..."
+        public string UnlockDetail = "";     // lines "service|code|text"
         public long UnlockAt;
 
         /// <summary>
@@ -23,8 +23,8 @@ namespace FeiTi.Core {
         public long LastAt { get { return Math.Max(DelayAt, Math.Max(SpeedAt, UnlockAt)); } }
     }
 
-    /// <summary>Persisted delay/speed results per node, keyed like Proxy.Pin()
-    /// (Group + "/" + Name) so results follow the node across subscription refreshes.</summary>
+    /// <summary>Persisted delay/speed results per node, keyed like Node.Key
+    /// (SubId + "/" + Name) so results follow the node across subscription refreshes.</summary>
     public static class NodeStats {
         static readonly object Lock = new object();
         static Dictionary<string, NodeStat> all;

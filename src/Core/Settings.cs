@@ -131,7 +131,7 @@ namespace FeiTi.Core
                 // Falls back to the first subscription when the stored id matches none; returns
                 // null only when there are no subscriptions.
                 var a = Subs.FirstOrDefault(x => x.Id == ActiveSubId) ?? Subs.FirstOrDefault();
-                ActiveSubId = (a != null ? a.Id : null) ?? "";
+                ActiveSubId = a?.Id ?? "";
                 return a;
             }
         }
@@ -144,7 +144,7 @@ namespace FeiTi.Core
             // replaced by the first subscription's, or by empty.
             Subscription cur = ActiveSub;
             // 只载入当前订阅的节点；切换订阅会重连，旧订阅的节点不该留在列表里
-            foreach (var sub in Subs.Where(x => (object)x == cur))
+            foreach (var sub in Subs.Where(x => x == cur))
             {
                 try
                 {
