@@ -119,7 +119,7 @@ namespace FeiTi.UI
             BackColor = Theme.Bg;
             ClientSize = new Size(Sc(400), Sc(584));
 
-            iconOff = Icons.MakeIcon(Theme.Gray, Color.FromArgb(100, 116, 139));
+            iconOff = Icons.MakeIcon(Theme.Gray, Theme.Hint);
             iconOn = Icons.MakeIcon(Theme.GreenLight, Theme.Green);
             iconBusy = Icons.MakeIcon(Theme.AmberLight, Theme.Amber);
             iconBad = Icons.MakeIcon(Color.FromArgb(248, 113, 113), Theme.Red);
@@ -655,7 +655,7 @@ namespace FeiTi.UI
                     ApiSecret = secret,
                     GeositePath = Program.RulePath("geosite-cn.srs"),
                     GeoipPath = Program.RulePath("geoip-cn.srs"),
-                    LocalDns = dns.Item1,
+                    LocalDns = dns.server,
                     AutoSwitch = S.AutoSwitch,
                     Bypass = S.Bypass
                 });
@@ -717,7 +717,7 @@ namespace FeiTi.UI
 
                 if (gen != connectGen || State != ConnState.On) return;
                 if (ok)
-                    SetStatus(dns.Item2 ? L.T("dns_fallback", dns.Item1) : L.T("st_on"), Theme.Green);
+                    SetStatus(dns.fell ? L.T("dns_fallback", dns.server) : L.T("st_on"), Theme.Green);
                 else if (S.SelectedKey != "" && S.AutoSwitch)
                     await FallbackToAuto();
                 else if (S.SelectedKey != "")
@@ -1239,8 +1239,7 @@ namespace FeiTi.UI
                     try
                     {
                         int port = State == ConnState.On ? mixedPort : 0;
-                        var s = sub;
-                        var r = await Task.Run(() => SubService.Fetch(s.Url, port));
+                        var r = await Task.Run(() => SubService.Fetch(sub.Url, port));
                         var parsed = LinkParser.ParseContent(r.Content);
                         // An empty response keeps the old file and the old node list for that sub.
                         if (parsed.Nodes.Count == 0) { errors.Add(sub.Name + "：" + L.T("sub_empty")); continue; }
