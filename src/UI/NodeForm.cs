@@ -40,7 +40,7 @@ namespace FeiTi.UI
             lv.DoubleClick += async (s, e) => { if (!busy) await Use(); };
             lv.ColumnClick += (s, e) => SortBy(e.Column, true);
 
-            Hint(L.T("nt_hint"), 20 + 0, 442, 600, 34);
+            Hint(L.T("nt_hint"), 20, 442, 600, 34);
             bar = new ProgressBar { Bounds = new Rectangle(Sc(20), Sc(480), Sc(500), Sc(16)), Visible = false };
             Controls.Add(bar);
             btnStop = Btn(L.T("nt_stop"), false, 530, 474, 90); btnStop.Visible = false;
@@ -115,22 +115,22 @@ namespace FeiTi.UI
             {
                 // A positive value is milliseconds and a negative one is a failure. Zero skips the
                 // cell entirely.
-                it.SubItems[1].Text = s.DelayMs > 0 ? s.DelayMs + " ms" : L.T("node_timeout");
-                it.SubItems[1].ForeColor = s.DelayMs <= 0 ? Theme.Red : s.DelayMs < 300 ? Theme.Green : Theme.Amber;
+                it.SubItems[ColDelay].Text = s.DelayMs > 0 ? s.DelayMs + " ms" : L.T("node_timeout");
+                it.SubItems[ColDelay].ForeColor = s.DelayMs <= 0 ? Theme.Red : s.DelayMs < 300 ? Theme.Green : Theme.Amber;
             }
             if (s.SpeedMbps != 0)
             {
-                it.SubItems[2].Text = s.SpeedMbps > 0 ? s.SpeedMbps.ToString("0.#") + " Mbps" : L.T("speed_fail");
+                it.SubItems[ColSpeed].Text = s.SpeedMbps > 0 ? s.SpeedMbps.ToString("0.#") + " Mbps" : L.T("speed_fail");
                 // For example, 25.3 Mbps is shown green, 8 is amber, and -1 shows the failure text
                 // in red.
-                it.SubItems[2].ForeColor = s.SpeedMbps <= 0 ? Theme.Red : s.SpeedMbps >= 20 ? Theme.Green : Theme.Amber;
+                it.SubItems[ColSpeed].ForeColor = s.SpeedMbps <= 0 ? Theme.Red : s.SpeedMbps >= 20 ? Theme.Green : Theme.Amber;
             }
             if (s.UnlockOk >= 0)
             {
-                it.SubItems[3].Text = (s.Region != "" ? s.Region + " " : "") + s.UnlockOk + "/" + s.UnlockTotal;
+                it.SubItems[ColUnlock].Text = (s.Region != "" ? s.Region + " " : "") + s.UnlockOk + "/" + s.UnlockTotal;
                 // Green only when every service passed, red when none did, and amber for a partial
                 // result such as 3/5.
-                it.SubItems[3].ForeColor = s.UnlockOk == s.UnlockTotal ? Theme.Green : s.UnlockOk == 0 ? Theme.Red : Theme.Amber;
+                it.SubItems[ColUnlock].ForeColor = s.UnlockOk == s.UnlockTotal ? Theme.Green : s.UnlockOk == 0 ? Theme.Red : Theme.Amber;
                 tip = Win.Unlock.CountryName(s.Region) + "\n" + string.Join("\n", s.UnlockDetail.Split('\n').Select(l =>
                 {
                     var p = l.Split('|');
@@ -144,7 +144,7 @@ namespace FeiTi.UI
             if (s.SpeedMbps < 0 && s.SpeedWhy != "") tip = s.SpeedWhy + (tip != "" ? "\n" + tip : "");
             it.ToolTipText = tip;
             // LastAt is Unix seconds; zero means the node has never been tested.
-            if (s.LastAt > 0) it.SubItems[4].Text = DateTimeOffset.FromUnixTimeSeconds(s.LastAt).LocalDateTime.ToString("MM-dd HH:mm");
+            if (s.LastAt > 0) it.SubItems[ColTime].Text = DateTimeOffset.FromUnixTimeSeconds(s.LastAt).LocalDateTime.ToString("MM-dd HH:mm");
         }
 
         void SetCell(Node n, int col, string text, Color color)
@@ -177,7 +177,7 @@ namespace FeiTi.UI
         {
             // A new column starts descending for speed, unlock and time, and ascending for name
             // and delay. Clicking the same column again flips the direction.
-            if (toggle) { sortDesc = sortCol == col ? !sortDesc : col == 2 || col == 3 || col == 4; sortCol = col; }
+            if (toggle) { sortDesc = sortCol == col ? !sortDesc : col == ColSpeed || col == ColUnlock || col == ColTime; sortCol = col; }
             // The auto row and placeholder are left out of sorting. Removing and re-adding the
             // sorted rows puts them after those fixed rows.
             var sortable = lv.Items.Cast<ListViewItem>().Where(i => i.Tag is string key && key != "").ToList();
@@ -188,18 +188,18 @@ namespace FeiTi.UI
                 {
                     // Untested rows map to 1e9 and failed rows to 1e8. An ascending sort then
                     // lists measured delays first, then failures, then untested rows.
-                    case 1: return s == null || s.DelayMs == 0 ? 1e9 : (s.DelayMs < 0 ? 1e8 : s.DelayMs);   // 未测/失败排后
+                    case ColDelay: return s == null || s.DelayMs == 0 ? 1e9 : (s.DelayMs < 0 ? 1e8 : s.DelayMs);   // 未测/失败排后
                     // Untested rows map to -2, below the -1 stored for a failed test. A descending
                     // sort then shows failures before untested rows.
-                    case 2: return s == null || s.SpeedMbps == 0 ? -2 : s.SpeedMbps;
+                    case ColSpeed: return s == null || s.SpeedMbps == 0 ? -2 : s.SpeedMbps;
                     // UnlockOk below zero means not checked. Mapping it to -1 sorts it under a
                     // real score of 0.
-                    case 3: return s == null || s.UnlockOk < 0 ? -1 : s.UnlockOk;
-                    case 4: return s == null ? 0 : s.LastAt;
+                    case ColUnlock: return s == null || s.UnlockOk < 0 ? -1 : s.UnlockOk;
+                    case ColTime: return s == null ? 0 : s.LastAt;
                     default: return 0;
                 }
             };
-            var ordered = col == 0
+            var ordered = col == ColName
                 ? (sortDesc ? sortable.OrderByDescending(i => i.Text).ToList() : sortable.OrderBy(i => i.Text).ToList())
                 : (sortDesc ? sortable.OrderByDescending(num).ToList() : sortable.OrderBy(num).ToList());
             lv.BeginUpdate();
@@ -277,7 +277,7 @@ namespace FeiTi.UI
             // main.Api changes meanwhile.
             var api = main.Api;
             int done = 0;
-            foreach (var n in targets) SetCell(n, 1, L.T("node_testing"), Theme.Hint);
+            foreach (var n in targets) SetCell(n, ColDelay, L.T("node_testing"), Theme.Hint);
             // At most 8 delay probes run at once. The token is checked only after a slot is taken,
             // so a cancel skips probes still waiting.
             var gate = new System.Threading.SemaphoreSlim(8);
@@ -295,7 +295,7 @@ namespace FeiTi.UI
                     {
                         // Without a connection, UDP-only nodes cannot be TCP-pinged, so they get a
                         // hint and no stored result.
-                        if (n.UdpOnly) { SetCell(n, 1, L.T("node_udp_hint"), Theme.Hint); return; }
+                        if (n.UdpOnly) { SetCell(n, ColDelay, L.T("node_udp_hint"), Theme.Hint); return; }
                         ms = await Win.Net.TcpPing(n.Server, n.Port, 3000);
                     }
                     if (IsDisposed) return;
@@ -318,7 +318,7 @@ namespace FeiTi.UI
             if (IsDisposed) { NodeStats.Save(); return; }
             // Auto-sorting happens only after a complete "all" run. A cancelled run keeps the
             // current order.
-            if (all && !token.IsCancellationRequested) { sortCol = 1; sortDesc = false; SortBy(1, false); }   // 全部测延迟 → 按延迟升序
+            if (all && !token.IsCancellationRequested) { sortCol = ColDelay; sortDesc = false; SortBy(ColDelay, false); }   // 全部测延迟 → 按延迟升序
             End(action, done, token.IsCancellationRequested);
         }
 
@@ -339,7 +339,7 @@ namespace FeiTi.UI
             {
                 if (token.IsCancellationRequested || IsDisposed) break;
                 Step(action, done, targets.Count, LinkParser.CleanName(n.Name));
-                SetCell(n, 2, L.T("node_testing"), Theme.Hint);
+                SetCell(n, ColSpeed, L.T("node_testing"), Theme.Hint);
                 var why = "";
                 var mbps = await Task.Run(() => Win.Unlock.SpeedTest(api, 0, port, n, token, out why));
                 if (IsDisposed) break;
@@ -356,7 +356,7 @@ namespace FeiTi.UI
                 if (done % 5 == 0) NodeStats.Save();
             }
             // A complete "all" run sorts fastest first.
-            if (all && !token.IsCancellationRequested && !IsDisposed) { sortCol = 2; sortDesc = true; SortBy(2, false); }   // 全部测速 → 按速度降序
+            if (all && !token.IsCancellationRequested && !IsDisposed) { sortCol = ColSpeed; sortDesc = true; SortBy(ColSpeed, false); }   // 全部测速 → 按速度降序
             End(action, done, token.IsCancellationRequested);
         }
 
@@ -384,7 +384,7 @@ namespace FeiTi.UI
             var ports = main.ProbePorts.ToList();
             var queue = new System.Collections.Generic.Queue<Node>(targets);
             int done = 0;
-            foreach (var n in targets) SetCell(n, 3, L.T("nt_waiting"), Theme.Hint);
+            foreach (var n in targets) SetCell(n, ColUnlock, L.T("nt_waiting"), Theme.Hint);
             await Task.WhenAll(Enumerable.Range(0, ports.Count).Select(async ch =>
             {
                 while (true)
@@ -400,11 +400,11 @@ namespace FeiTi.UI
                         n = queue.Dequeue();
                     }
                     if (IsDisposed) return;
-                    SetCell(n, 3, L.T("nt_checking"), Theme.Amber);
+                    SetCell(n, ColUnlock, L.T("nt_checking"), Theme.Amber);
                     var (_, results) = await Task.Run(() => Win.Unlock.CheckNode(api, ch, ports[ch], n));
                     if (IsDisposed) return;
                     // null: the check failed as a whole and nothing was saved
-                    if (results == null) SetCell(n, 3, L.T("speed_fail"), Theme.Red); else ShowStats(ItemOf(n), n.Key);
+                    if (results == null) SetCell(n, ColUnlock, L.T("speed_fail"), Theme.Red); else ShowStats(ItemOf(n), n.Key);
                     Step(action, ++done, targets.Count, LinkParser.CleanName(n.Name));
                     if (done % 4 == 0) NodeStats.Save();                           // 解锁写盘频繁且较大，每几台存一次防断电
                 }
@@ -414,10 +414,10 @@ namespace FeiTi.UI
             // result again.
             foreach (var n in queue)                  // 没来得及测的恢复成空格
             {
-                SetCell(n, 3, "", Theme.Text);
+                SetCell(n, ColUnlock, "", Theme.Text);
                 ShowStats(ItemOf(n), n.Key);
             }
-            if (!token.IsCancellationRequested) { sortCol = 3; sortDesc = true; SortBy(3, false); }   // 解锁数高的排上面
+            if (!token.IsCancellationRequested) { sortCol = ColUnlock; sortDesc = true; SortBy(ColUnlock, false); }   // 解锁数高的排上面
             End(action, done, token.IsCancellationRequested);
         }
 
