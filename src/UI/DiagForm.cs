@@ -23,10 +23,10 @@ namespace FeiTi.UI {
             Title(L.T("diag"), 18, 14);
             Hint(L.T("diag_tip"), 20, 42, 420, 36);
 
-            summary = new Label { Font = Theme.F(11F, FontStyle.Bold), ForeColor = Theme.Amber, AutoSize = false, Bounds = new System.Drawing.Rectangle(Sc(20), Sc(82), Sc(420), Sc(28)) };
+            summary = new Label { Font = Theme.F(11F, FontStyle.Bold), ForeColor = Theme.Amber, AutoSize = false, Bounds = new Rectangle(Sc(20), Sc(82), Sc(420), Sc(28)) };
             Controls.Add(summary);
 
-            list = new Panel { AutoScroll = true, BackColor = Theme.Card, BorderStyle = BorderStyle.FixedSingle, Bounds = new System.Drawing.Rectangle(Sc(20), Sc(114), Sc(420), Sc(286)) };
+            list = new Panel { AutoScroll = true, BackColor = Theme.Card, BorderStyle = BorderStyle.FixedSingle, Bounds = new Rectangle(Sc(20), Sc(114), Sc(420), Sc(286)) };
             Controls.Add(list);
 
             btnAgain = Btn(L.T("diag_recheck"), true, 20, 414, 110);
@@ -52,11 +52,11 @@ namespace FeiTi.UI {
             int y = (list.Controls.Count / 2) * Sc(44) + Sc(6);
             list.Controls.Add(new Label {
                 Text = "●", ForeColor = level == 0 ? Theme.Green : level == 1 ? Theme.Amber : Theme.Red,
-                Font = Theme.F(11F), AutoSize = false, Bounds = new System.Drawing.Rectangle(Sc(8), y, Sc(20), Sc(24))
+                Font = Theme.F(11F), AutoSize = false, Bounds = new Rectangle(Sc(8), y, Sc(20), Sc(24))
             });
             list.Controls.Add(new Label {
                 Text = text, ForeColor = level == 2 ? Theme.Red : Theme.Text,
-                Font = Theme.F(9.5F), AutoSize = false, Bounds = new System.Drawing.Rectangle(Sc(30), y + Sc(2), Sc(380), Sc(42))
+                Font = Theme.F(9.5F), AutoSize = false, Bounds = new Rectangle(Sc(30), y + Sc(2), Sc(380), Sc(42))
             });
         }
 

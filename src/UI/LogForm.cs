@@ -19,7 +19,7 @@ namespace FeiTi.UI {
             box = new TextBox {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false,
                 BackColor = Color.White, Font = new Font("Consolas", 9F),
-                Bounds = new System.Drawing.Rectangle(Sc(16), Sc(34), Sc(608), Sc(330))
+                Bounds = new Rectangle(Sc(16), Sc(34), Sc(608), Sc(330))
             };
             Controls.Add(box);
             box.Text = $"FeiTi {Program.Version} | {Environment.OSVersion} | admin={Program.IsAdmin}{Environment.NewLine}"
