@@ -1,8 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using FeiTi.Core;
 using FeiTi.UI;
 using FeiTi.Win;
@@ -10,7 +15,7 @@ using Xunit;
 
 namespace FeiTi.Tests
 {
-    /// <summary>One test a job of GAPS.md, driving the main window as a user does.</summary>
+    /// <summary>One test a job, driving the main window as a user does.</summary>
     public class JobTests
     {
         static PasteBox Box(MainForm m) => Jobs.Field<PasteBox>(m, "txtSub");
@@ -24,7 +29,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job02_add_a_subscription_url()
+        public void Add_a_subscription_url()
         {
             Jobs.SubBody = Jobs.Links;
             var m = Ui.Main();
@@ -42,7 +47,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job03_add_pasted_links_and_a_base64_block()
+        public void Add_pasted_links_and_a_base64_block()
         {
             var m = Ui.Main();
             try
@@ -60,7 +65,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job04_connect_and_disconnect_with_the_big_button()
+        public void Connect_and_disconnect_with_the_big_button()
         {
             var m = Jobs.Main();
             try
@@ -81,7 +86,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job05_global_mode_changes_the_rules_and_restarts_the_core()
+        public void Global_mode_changes_the_rules_and_restarts_the_core()
         {
             var m = Jobs.Connected();
             try
@@ -96,12 +101,10 @@ namespace FeiTi.Tests
             finally { Ui.Close(m); }
         }
 
-
         static ListView List(Form f) => Ui.Control<ListView>(f);
 
-
         [Fact]
-        public void Job06_choose_a_node_then_auto_through_the_api()
+        public void Choose_a_node_then_auto_through_the_api()
         {
             var m = Jobs.Connected();
             try
@@ -122,7 +125,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job07_delay_test_all_while_off_and_one_while_on()
+        public void Delay_test_all_while_off_and_one_while_on()
         {
             var m = Jobs.Main();
             try
@@ -148,21 +151,13 @@ namespace FeiTi.Tests
             finally { Ui.Close(m); }
         }
     }
-}
 
-namespace FeiTi.Tests
-{
-    using System.Net;
-    using Microsoft.Win32;
-
-    public class JobTests2
+    public class DialogJobTests
     {
-
-
         static bool Done(Form f, string action) => Ui.Until(() => Ui.Control<Label>(f, l => l.Text.StartsWith(action + " done")) != null, 60000);
 
         [Fact]
-        public void Job08_speed_test_all_nodes()
+        public void Speed_test_all_nodes()
         {
             var m = Jobs.Connected();
             try
@@ -178,7 +173,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job09_unlock_one_node_then_all()
+        public void Unlock_one_node_then_all()
         {
             var m = Jobs.Connected();
             try
@@ -205,7 +200,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job10_subscriptions_refresh_use_delete_and_background()
+        public void Subscriptions_refresh_use_delete_and_background()
         {
             Jobs.SubBody = Jobs.Links;
             var m = Ui.Main(s =>
@@ -245,7 +240,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job11_settings_autostart_auto_switch_and_language()
+        public void Settings_autostart_auto_switch_and_language()
         {
             var m = Jobs.Main();
             try
@@ -267,7 +262,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job12_bypass_entries_are_saved_and_reconnect()
+        public void Bypass_entries_are_saved_and_reconnect()
         {
             var m = Jobs.Connected();
             try
@@ -292,7 +287,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job13_diagnostics_rows_and_masked_report()
+        public void Diagnostics_rows_and_masked_report()
         {
             const string path = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
             using (var k = Registry.CurrentUser.CreateSubKey(path)) { k.SetValue("ProxyEnable", 1, RegistryValueKind.DWord); k.SetValue("ProxyServer", "10.1.2.3:8080"); }
@@ -319,7 +314,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job14_log_window_shows_live_masked_lines()
+        public void Log_window_shows_live_masked_lines()
         {
             var m = Jobs.Connected();
             try
@@ -339,26 +334,16 @@ namespace FeiTi.Tests
             finally { Ui.Close(m); }
         }
     }
-}
 
-namespace FeiTi.Tests
-{
-    using System.Diagnostics;
-    using System.IO.Compression;
-    using System.Net;
-    using System.Reflection;
-    using Microsoft.Win32;
-
-    public class JobTests3
+    public class LifecycleJobTests
     {
-
         /// <summary>Mono processes started with FeiTi.exe and the given argument.</summary>
         static int[] Started(string arg) => Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(p => p.All(char.IsDigit))
             .Where(p => { try { var c = File.ReadAllText("/proc/" + p + "/cmdline"); return c.Contains("FeiTi.exe") && c.Contains(arg); } catch { return false; } })
             .Select(int.Parse).ToArray();
 
         [Fact]
-        public void Job15_update_check_download_apply_restart()
+        public void Update_check_download_apply_restart()
         {
             var zipMs = new MemoryStream();
             using (var z = new ZipArchive(zipMs, ZipArchiveMode.Create, true))
@@ -404,7 +389,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job16_desktop_shortcut_offered_once()
+        public void Desktop_shortcut_offered_once()
         {
             var desk = CoreTests.TempDir();
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desk);
@@ -427,7 +412,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job17_watchdog_switches_a_dead_line_reconnects_a_killed_core_and_retakes_the_proxy()
+        public void Watchdog_switches_a_dead_line_reconnects_a_killed_core_and_retakes_the_proxy()
         {
             var m = Jobs.Connected();
             try
@@ -460,7 +445,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job18_clipboard_offers_a_subscription_url()
+        public void Clipboard_offers_a_subscription_url()
         {
             var m = Ui.Main();
             try
@@ -475,7 +460,7 @@ namespace FeiTi.Tests
         }
 
         [Fact]
-        public void Job19_close_hides_to_the_tray_and_exit_restores_the_proxy()
+        public void Close_hides_to_the_tray_and_exit_restores_the_proxy()
         {
             var m = Jobs.Connected(show: true);
             try

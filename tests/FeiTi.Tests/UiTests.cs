@@ -10,7 +10,7 @@ namespace FeiTi.Tests
     public class UiTests
     {
         [Fact]
-        public void Job01_start_hidden_with_autostart_and_a_second_start_brings_the_window_up()
+        public void Start_hidden_with_autostart_and_a_second_start_brings_the_window_up()
         {
             var args = typeof(Program).GetField("args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             args.SetValue(null, new[] { "--autostart" });
